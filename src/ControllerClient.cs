@@ -183,7 +183,6 @@ namespace Controller_Win
                 MarkerSize = 2,
                 CanTrackerInterpolatePoints = false,
                 Title = string.Format("C2H4"),
-                Smooth = false,
                 Color = OxyColors.SeaGreen,
                 MarkerType = MarkerType.Circle,
                 MarkerFill = OxyColors.SeaGreen
@@ -195,7 +194,6 @@ namespace Controller_Win
                 MarkerSize = 3,
                 CanTrackerInterpolatePoints = false,
                 Title = string.Format("CO2"),
-                Smooth = false,
                 Color = OxyColors.CornflowerBlue,
                 MarkerType = MarkerType.Circle,
                 MarkerFill = OxyColors.CornflowerBlue
@@ -207,7 +205,6 @@ namespace Controller_Win
                 MarkerSize = 3,
                 CanTrackerInterpolatePoints = false,
                 Title = string.Format("O2"),
-                Smooth = false,
                 Color = OxyColors.PaleVioletRed,
                 MarkerType = MarkerType.Circle,
                 MarkerFill = OxyColors.PaleVioletRed

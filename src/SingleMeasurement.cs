@@ -152,7 +152,7 @@ namespace Controller_Win
         {
             String csv = "";
             csv += Date.ToString("dd MMM yyyy,");
-            csv += Time.ToString("hh:mm:ss,");
+            csv += Time.ToString("HH:mm:ss,");
             // Every mode other than CONTINUOUS is written as "Trigger", so FIXED_VOL and IDLE read
             // back as TRIGGER.
             csv += measureMode == MEASUREMODE.CONTINUOUS ? "Continuous," : "Trigger,";

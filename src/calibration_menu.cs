@@ -147,7 +147,7 @@ namespace Controller_Win
             // IDLE, stop
             if (zero_state == 0)
             {
-                if (c.currentMeasurement.measureMode != measureMode.CONTINUOUS)
+                if (c.currentMeasurement.measureMode != MEASUREMODE.CONTINUOUS)
                 {
                     error_msg = "Please put device in Continuous Monitor Mode.";
                     return error_msg;
@@ -166,7 +166,7 @@ namespace Controller_Win
             else if (zero_state == 1)
             {
                 // user put device in other mode
-                if (c.currentMeasurement.measureMode != measureMode.CONTINUOUS)
+                if (c.currentMeasurement.measureMode != MEASUREMODE.CONTINUOUS)
                 {
                     // Leaving Continuous Monitor Mode drops back to idle without sending any
                     // command.
@@ -214,7 +214,7 @@ namespace Controller_Win
             // IDLE, stop
             if (span_state == 0)
             {
-                if (c.currentMeasurement.measureMode != measureMode.CONTINUOUS)
+                if (c.currentMeasurement.measureMode != MEASUREMODE.CONTINUOUS)
                 {
                     error_msg = "Please put device in Continuous Monitor Mode.";
                     return error_msg;
@@ -231,7 +231,7 @@ namespace Controller_Win
             else if (span_state == 1)
             {
                 // user put device in other mode
-                if (c.currentMeasurement.measureMode != measureMode.CONTINUOUS)
+                if (c.currentMeasurement.measureMode != MEASUREMODE.CONTINUOUS)
                 {
                     error_msg = "Device not in Continuous Monitor Mode. Calibration Stopped!";
                     span_state = 0;
