@@ -446,13 +446,12 @@ namespace Controller_Win
                     }
                 }
 
-                // Only the HID path raises RaiseClientConnectionFailed. A serial handshake that
-                // gets no reply leaves the client silent.
                 if (ConnectionAlive > 0)
                 {
                     InQueue = COMDev.buffer;
                     COMDev.receiveAsync();
                 }
+                else RaiseClientConnectionFailed(this);
             }
         }
 
