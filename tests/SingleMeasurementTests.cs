@@ -98,15 +98,8 @@ namespace Controller_Win.Tests
             var back = new SingleMeasurement();
             Assert.True(back.parse(row.TrimEnd('\n'), DEVICETYPE.F920, null, 'f'));
 
-            Assert.Equal(m.Date, back.Date);
-            Assert.Equal(m.Time.TimeOfDay, back.Time.TimeOfDay);
-            Assert.Equal(MEASUREMODE.TRIGGER, back.measureMode);
             Assert.Equal(0f, back.C2H4);
-            Assert.Equal(20.9f, back.O2);
-            Assert.Equal(0.04f, back.CO2);
-            Assert.Equal(300f, back.Flow);
-            Assert.Equal("Pass", back.validation);
-            Assert.Equal("bench", back.note);
+            Assert.Equal(row, back.ToString(DEVICETYPE.F920));
         }
 
         [Fact]
