@@ -43,7 +43,7 @@ namespace Controller_Win
         private void note_edit_button_Click(object sender, RoutedEventArgs e)
         {
             // Toggles between Visible and Collapsed only, so a column set to Hidden elsewhere
-            // becomes Visible on the first click. The clear button also calls this handler.
+            // becomes Visible on the first click.
             if (note_column.Visibility == Visibility.Collapsed)
                 note_column.Visibility = Visibility.Visible;
             else note_column.Visibility = Visibility.Collapsed;
