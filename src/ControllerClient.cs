@@ -380,9 +380,9 @@ namespace Controller_Win
                     }
                     catch (Exception e)
                     {
-                        // A HID send failure returns at once, without raising the
-                        // connection-failed event.
-                        return;
+                        // A HID send failure ends the attempts at once; the connection-failed
+                        // event below is raised.
+                        break;
                     }
 
                     HidDev.receive(500);
@@ -759,10 +759,12 @@ namespace Controller_Win
             if (file_tranfer_counter <= 1 && data_scan_enable)
             {
                 submitPacket("@get data\n");
-                ConnectionAlive--;
+                // Atomic, so a reset to CONNECTION_ALIVE_MAX by the worker thread is not lost.
+                Interlocked.Decrement(ref _ConnectionAlive);
                 if (getScreen)
                 {
-                    if (menu.controlScreen.Visibility == Visibility.Visible)
+                    // The window belongs to the UI thread, so its visibility is read there.
+                    if (App.Current.Dispatcher.Invoke(() => menu.controlScreen.Visibility) == Visibility.Visible)
                     {
                         // Blocks the timer thread for half a second so the screen request follows
                         // the data request.

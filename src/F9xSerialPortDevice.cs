@@ -140,9 +140,10 @@ public class F9xSerialPortDevice
                     RaiseSerialError();
                 }
             }
-            catch (InvalidOperationException)
+            catch (Exception)
             {
-                // Raised, for example, when the port is closed while a read is pending.
+                // Raised, for example, when the port is closed or the device unplugged while a
+                // read is pending.
                 RaiseSerialError();
             }
         });

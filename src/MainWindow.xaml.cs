@@ -272,7 +272,7 @@ namespace Controller_Win
             }
             catch (Exception ex)
             {
-
+                print_bottom_message("Error: " + ex.Message);
             }
 
 
@@ -358,9 +358,9 @@ namespace Controller_Win
                 String output = ""; 
                 while (!process.HasExited)
                 {
-                    // Each ReadToEndAsync returns when the output closes, and only the last read
-                    // is kept. Success is judged by the word "successful" in that text.
-                    output = await process.StandardOutput.ReadToEndAsync();
+                    // Each ReadToEndAsync returns when the output closes; later reads add nothing.
+                    // Success is judged by the word "successful" in that text.
+                    output += await process.StandardOutput.ReadToEndAsync();
                 }
                 // The progress dialog is closed before the result dialog is shown.
                 await controller.CloseAsync();
@@ -849,7 +849,7 @@ namespace Controller_Win
             if (c.O2_series.Points.Count > window_max_point) c.O2_series.Points.RemoveAt(0);
             // This caps the in-memory list only. Batches already appended to the file on disk are
             // kept, and the graph series are trimmed separately.
-            if (c.current_continuous_measure_file.measures.Count > continuousPointResetThreshold)
+            if (c.current_continuous_measure_file.measures.Count >= continuousPointResetThreshold)
             {
                 c.current_continuous_measure_file.measures.Clear();
                 c.current_continuous_measure_file.raw = String.Empty;

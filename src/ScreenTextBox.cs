@@ -156,6 +156,8 @@ namespace Controller_Win
                 }
                 else
                 {
+                    // Starts as the field's placeholder and then holds the last line drawn.
+                    FormattedText txt = this.txt;
                     for (int i = 2; i < tokens.Length; i++)
                     {
                         // Each line is "x;y;size;text". Fewer than four fields or non-numeric
@@ -172,7 +174,7 @@ namespace Controller_Win
                                 attributes[3] = attributes[3].Replace('á', ' ');
                             }
                         }
-                        FormattedText txt = new FormattedText(attributes[3], System.Globalization.CultureInfo.GetCultureInfo("en-us"), System.Windows.FlowDirection.LeftToRight, new Typeface("Lucida Console"), font_id, Brushes.Black);
+                        txt = new FormattedText(attributes[3], System.Globalization.CultureInfo.GetCultureInfo("en-us"), System.Windows.FlowDirection.LeftToRight, new Typeface("Lucida Console"), font_id, Brushes.Black);
                         int fontwidth = (int)getFontWidth(new Typeface("Lucida Console"), font_id);
                         int fontheight = (int)getFontHeight(new Typeface("Lucida Console"), font_id);
 
@@ -198,8 +200,7 @@ namespace Controller_Win
                         }
                         drawingContext.DrawText(txt, new Point(txtposx, txtposy));
                     }
-                    // The last line's text is drawn again inside a fixed frame; txt here is the
-                    // field, which holds "N/A" unless set elsewhere.
+                    // The last line's text is drawn again inside a fixed frame.
                     if(screenContent.Contains("12;58;0")) // 0x7E - Click here
                     {
                         drawingContext.DrawRectangle(null, new Pen(new SolidColorBrush(Colors.Black), 1), new Rect(40, 60, 120, 75));

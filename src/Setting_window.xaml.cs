@@ -198,8 +198,8 @@ namespace Controller_Win
             {
                 if (profile_name_TB.Text.Length > 0)
                 {
-                    // Names are compared exactly and case-sensitively. After an add, pressing ADD
-                    // again reports "profile name existed", since new_profile is then in the list.
+                    // Names are compared exactly and case-sensitively. After an add, a fresh
+                    // profile waits in the grid, so the added one is not added again.
                     foreach (ValidationProfile p in xmldoc.Profiles)
                     {
                         if (p.ProfileName.Equals(profile_name_TB.Text))
@@ -215,6 +215,9 @@ namespace Controller_Win
                     new_profile.ProfileName = String.Copy(profile_name_TB.Text);
                     xmldoc.Profiles.Add(new_profile);
                     save_all_profiles(xmldoc, profile_file);
+                    new_profile = new ValidationProfile();
+                    new_profile.createDefaultProfile("profile_");
+                    rebindDataGrid(new_profile);
 
                 }
                 else

@@ -41,6 +41,8 @@ namespace Controller_Win
             Temperature = m.Temperature;
             RH = m.RH;
             Flow = m.Flow;
+            GPS_lat = m.GPS_lat;
+            GPS_long = m.GPS_long;
             if(m.validation != null)
                 validation = String.Copy(m.validation);
             if (m.Raw != null)
@@ -160,10 +162,10 @@ namespace Controller_Win
             if (devType == DEVICETYPE.F920)
                 csv += "N/A,";
             else
-                csv += C2H4.ToString("N1") + ",";
-            csv += O2.ToString("N1") + ",";
-            csv += CO2.ToString("N2") + ",";
-            csv += Flow.ToString("N1") + ",";
+                csv += C2H4.ToString("F1") + ",";
+            csv += O2.ToString("F1") + ",";
+            csv += CO2.ToString("F2") + ",";
+            csv += Flow.ToString("F1") + ",";
             csv += validation + ",";
             // The note is the last field, so a comma inside it would shift later parsing.
             csv += note+"\n";

@@ -19,8 +19,8 @@ namespace Controller_Win
     public partial class Diagnosis : UserControl
     {
         /// <summary>
-        /// Raised once per run with 0 when every test case completed and 1 when an exception ended
-        /// the run.
+        /// Raised once per run with 0 when every test case completed and 1 when an exception, or a
+        /// missing device or test plan, ended the run.
         /// </summary>
         public delegate void diagnosisFinished(int status);
         public event diagnosisFinished RaisediagnosisFinished;
@@ -391,9 +391,9 @@ namespace Controller_Win
                     {
                         isDiagnosisOn = false;
                         appendToPane("No device selected!", Brushes.Red, 12, FontWeights.Normal);
-                        // Returning here ends the worker for good: no later diagnosis can run and
-                        // RaisediagnosisFinished is not raised.
-                        return;
+                        // The worker keeps polling, so a later diagnosis can still run.
+                        RaisediagnosisFinished(1);
+                        continue;
                     }
 
                     //check calibration file
@@ -402,7 +402,12 @@ namespace Controller_Win
                     else if (current_client.ClientID.Contains("F940")) TP_file = "TP_940_calibrated.xml";
                     else if (current_client.ClientID.Contains("F950")) TP_file = "TP_950_calibrated.xml";
                     else if (current_client.ClientID.Contains("F960")) TP_file = "TP_960_calibrated.xml";
-                    else return;
+                    else
+                    {
+                        isDiagnosisOn = false;
+                        RaisediagnosisFinished(1);
+                        continue;
+                    }
 
                     TP_file = @"Resources\" + TP_file;
 
@@ -531,8 +536,9 @@ namespace Controller_Win
             }
         }
         /// <summary>
-        /// Resends until the client's current message contains expectedResponse. An empty
-        /// expectedResponse matches at once, and a negative waitTime sends only once with no wait.
+        /// Resends until the client's current message contains expectedResponse or the run is
+        /// stopped. An empty expectedResponse matches at once, and a negative waitTime sends only
+        /// once with no wait.
         /// </summary>
         private void send(Command cmd)
         {
@@ -542,9 +548,10 @@ namespace Controller_Win
                 {
                     do
                     {
+                        if (!isDiagnosisOn) throw new Exception("Test interruped by user");
                         // Data scanning is disabled while a command is in flight so that
-                        // current_message holds the reply to this command. It is re-enabled only
-                        // after a reply is captured.
+                        // current_message holds the reply to this command. It is re-enabled once
+                        // a reply is captured or the send fails.
                         current_client.data_scan_enable = false;
                         current_client.submitPacket(cmd.Text);
                         if (cmd.waitTime >= 0) delay_ms(cmd.waitTime);
@@ -558,6 +565,7 @@ namespace Controller_Win
             }
             catch (Exception e)
             {
+                current_client.data_scan_enable = true;
                 throw e;
             }
         }

@@ -89,11 +89,12 @@ namespace Controller_Win.Tests
         public void Saved_F920_row_reads_back_with_filtered_mode()
         {
             var m = new SingleMeasurement();
-            m.parse(DataLine.Replace("Continuous", "Trigger"), DEVICETYPE.F920, DefaultProfile(), 's');
+            // A flow of a thousand or more must not gain a group separator, which would split the field.
+            m.parse(DataLine.Replace("Continuous", "Trigger").Replace(",300\n", ",1500\n"), DEVICETYPE.F920, DefaultProfile(), 's');
             m.note = "bench";
 
             string row = m.ToString(DEVICETYPE.F920);
-            Assert.Equal("14 Dec 2026,14:15:30,Trigger,N/A,20.9,0.04,300.0,Pass,bench\n", row);
+            Assert.Equal("14 Dec 2026,14:15:30,Trigger,N/A,20.9,0.04,1500.0,Pass,bench\n", row);
 
             var back = new SingleMeasurement();
             Assert.True(back.parse(row.TrimEnd('\n'), DEVICETYPE.F920, null, 'f'));
