@@ -25,6 +25,18 @@ namespace Controller_Win.Tests
             return profile;
         }
 
+        // The continuous reading that DataLine, and the SPORTSENSE line, carry.
+        static void AssertDataLineReading(SingleMeasurement m)
+        {
+            Assert.Equal(MEASUREMODE.CONTINUOUS, m.measureMode);
+            Assert.Equal(1.5f, m.C2H4);
+            Assert.Equal(20.9f, m.O2);
+            Assert.Equal(0.04f, m.CO2);
+            Assert.Equal(55.0f, m.RH);
+            Assert.Equal(21.5f, m.Temperature);
+            Assert.Equal(300f, m.Flow);
+        }
+
         [Fact]
         public void Parse_device_data_line_reads_values_mode_and_raw()
         {
@@ -34,13 +46,7 @@ namespace Controller_Win.Tests
 
             Assert.Equal(new DateTime(2026, 12, 14), m.Date.Date);
             Assert.Equal(new TimeSpan(14, 15, 30), m.Time.TimeOfDay);
-            Assert.Equal(MEASUREMODE.CONTINUOUS, m.measureMode);
-            Assert.Equal(1.5f, m.C2H4);
-            Assert.Equal(20.9f, m.O2);
-            Assert.Equal(0.04f, m.CO2);
-            Assert.Equal(55.0f, m.RH);
-            Assert.Equal(21.5f, m.Temperature);
-            Assert.Equal(300f, m.Flow);
+            AssertDataLineReading(m);
             Assert.Equal("12/14/2026,14:15:30,Continuous,1.5,20.9,0.04,55.0,21.5,300\n", m.Raw);
             Assert.Equal("N/A", m.validation);
         }
@@ -166,13 +172,7 @@ namespace Controller_Win.Tests
 
             Assert.True(m.parse("data,3,12/14/2026,09:00:00,1.5,99,20.9,0.04,55.0,21.5,300", DEVICETYPE.SPORTSENSE, DefaultProfile(), 's'));
 
-            Assert.Equal(MEASUREMODE.CONTINUOUS, m.measureMode);
-            Assert.Equal(1.5f, m.C2H4);
-            Assert.Equal(20.9f, m.O2);
-            Assert.Equal(0.04f, m.CO2);
-            Assert.Equal(55.0f, m.RH);
-            Assert.Equal(21.5f, m.Temperature);
-            Assert.Equal(300f, m.Flow);
+            AssertDataLineReading(m);
             Assert.Equal("", m.Raw);
             Assert.Null(m.validation);
         }
