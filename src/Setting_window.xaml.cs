@@ -229,6 +229,15 @@ namespace Controller_Win
             {
                 if (profile_name_TB.Text.Length > 0)
                 {
+                    // As on ADD, a name another profile holds is refused.
+                    foreach (ValidationProfile p in xmldoc.Profiles)
+                    {
+                        if (p != (ValidationProfile)profile_name_menu.SelectedItem && p.ProfileName.Equals(profile_name_TB.Text))
+                        {
+                            error_lb.Content = "profile name existed";
+                            return;
+                        }
+                    }
                     // Only the name is copied here; rule edits are already in the selected profile
                     // through the grid binding.
                     error_lb.Content = "profile saved!";
