@@ -606,6 +606,13 @@ namespace Controller_Win
                                fileMenu.file_DG_local.ItemsSource = null;
                                custom_cmd_expander.IsExpanded = false;
                                custom_cmd_expander.IsEnabled = false ;
+                               // A gone device stops being the selected one, so the worker and
+                               // the commands no longer act on it.
+                               if (c.Equals(selectingClient))
+                               {
+                                   selectingClient = null;
+                                   setting_window.init_mode(null);
+                               }
                            }
                 ));
             client_list.Remove(c);
@@ -882,6 +889,8 @@ namespace Controller_Win
                         Dispatcher.Invoke(new Action(
                                 () =>
                                 {
+                                    // A disconnect may have cleared the selection since the check above.
+                                    if (selectingClient == null) return;
                                     update_measures(selectingClient);
                                     if(selectingClient.menu.calibration_button.IsChecked.Value)
                                     {
@@ -1302,6 +1311,8 @@ namespace Controller_Win
             }
             else
                 return;
+            // Kept for the whole transfer, as a disconnect clears selectingClient meanwhile.
+            ControllerClient client = selectingClient;
 
             MetroDialogSettings mySettings = new MetroDialogSettings()
             {
@@ -1316,19 +1327,19 @@ namespace Controller_Win
             {
                 // Fraction of the expected size received. For example, 2500 of 10000 bytes gives
                 // 0.25.
-                double val = (double)selectingClient.file_tranfer_progress / (double)df.Size;
-                controller.SetMessage("Downloading: " + selectingClient.file_tranfer_progress + " bytes...");
+                double val = (double)client.file_tranfer_progress / (double)df.Size;
+                controller.SetMessage("Downloading: " + client.file_tranfer_progress + " bytes...");
                 // On a lost packet the device is told the transfer is done, then after 500 ms the
                 // same file is requested again.
-                if(selectingClient.lost_packet > 0)
+                if(client.lost_packet > 0)
                 {
-                    selectingClient.submitPacket("@get ft_ack done\n");
+                    client.submitPacket("@get ft_ack done\n");
                     await Task.Delay(500);
-                    selectingClient.start_file_tranfer(df);
+                    client.start_file_tranfer(df);
                 }
                 // Stops on cancel, on the done flag, or once the byte count reaches Size-1 or the
                 // ratio reaches 1. With a Size of 1000, 999 bytes is enough.
-                if (controller.IsCanceled || selectingClient.file_tranfer_progress >= df.Size-1 || val >= 1 || selectingClient.file_tranfer_done == 1)
+                if (controller.IsCanceled || client.file_tranfer_progress >= df.Size-1 || val >= 1 || client.file_tranfer_done == 1)
                     break;
                 controller.SetProgress(val);
                 await Task.Delay(500);
@@ -1336,19 +1347,19 @@ namespace Controller_Win
             if (controller.IsCanceled)
             {
                 // Tells the device to stop sending when the user closes the dialog early.
-                selectingClient.submitPacket("@get ft_ack done\n");
+                client.submitPacket("@get ft_ack done\n");
             }
             await controller.CloseAsync();
             // Only a download that produced measurements is listed, and only once, even if the
             // same temp_file comes back from an earlier download.
-            if (selectingClient.temp_file.measures.Count > 0)
+            if (client.temp_file.measures.Count > 0)
             {
-                if(!selectingClient.local_files.Contains(selectingClient.temp_file))
-                    selectingClient.local_files.Add(selectingClient.temp_file);
+                if(!client.local_files.Contains(client.temp_file))
+                    client.local_files.Add(client.temp_file);
             }
             fileMenu.file_DG_local.Items.Refresh(); // auto update for non measures items
             // Ends the transfer only after the downloaded file has been listed.
-            selectingClient.end_file_transfer();
+            client.end_file_transfer();
         }
 
         private void Files_save_button_Click(object sender, RoutedEventArgs e)
@@ -1361,6 +1372,8 @@ namespace Controller_Win
                 SaveFileDialog saveFileDialog = new SaveFileDialog();
                 saveFileDialog.Filter = "Comma-separated values file (*.csv)|*.csv";
                 saveFileDialog.FileName = File_to_save.Name;
+                // Kept, as a disconnect clears selectingClient while the dialog is open.
+                ControllerClient client = selectingClient;
                 if (saveFileDialog.ShowDialog() == true)
                 {
                     using (StreamWriter outputFile = new StreamWriter(saveFileDialog.FileName, false))
@@ -1370,7 +1383,7 @@ namespace Controller_Win
                         outputFile.Write(file_header_2);
                         for (int i = 0; i < File_to_save.measures.Count; i++)
                         {
-                            outputFile.Write(File_to_save.measures[i].ToString(selectingClient.deviceType));
+                            outputFile.Write(File_to_save.measures[i].ToString(client.deviceType));
                         }
                     }
                     print_bottom_message("saved to " + saveFileDialog.FileName);
@@ -1392,10 +1405,12 @@ namespace Controller_Win
                     AnimateShow = false,
                     AnimateHide = true
                 };
+                // Kept, as a disconnect clears selectingClient while the dialog is open.
+                ControllerClient client = selectingClient;
                 var ret = await this.ShowMessageAsync("Clear Session", "CLEAR CURRENT MEASUREMENTS?", MessageDialogStyle.AffirmativeAndNegative, mySettings);
                 if (ret == MessageDialogResult.Affirmative)
                 {
-                    selectingClient.current_trigger_measure_file.measures.Clear();
+                    client.current_trigger_measure_file.measures.Clear();
                 }
             }
         }
@@ -1408,14 +1423,16 @@ namespace Controller_Win
                 saveFileDialog.Filter = "Comma-separated values file (*.csv)|*.csv";
                 // No default name is offered for a trigger session save.
                 saveFileDialog.FileName = "";
+                // Kept, as a disconnect clears selectingClient while the dialog is open.
+                ControllerClient client = selectingClient;
                 if (saveFileDialog.ShowDialog() == true)
                 {
                     using (StreamWriter outputFile = new StreamWriter(saveFileDialog.FileName, false))
                     {
                         outputFile.Write(file_header_2);
-                        for (int i = 0; i < selectingClient.current_trigger_measure_file.measures.Count; i++)
+                        for (int i = 0; i < client.current_trigger_measure_file.measures.Count; i++)
                         {
-                            outputFile.Write(selectingClient.current_trigger_measure_file.measures[i].ToString(selectingClient.deviceType));
+                            outputFile.Write(client.current_trigger_measure_file.measures[i].ToString(client.deviceType));
                         }
                     }
                     print_bottom_message("saved to " + saveFileDialog.FileName);
