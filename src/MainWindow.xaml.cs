@@ -988,13 +988,15 @@ namespace Controller_Win
             {
                 ControllerClient c = get_client(((ListBox)sender).SelectedItem.ToString());
                 selectingClient = c;
+                // A name no longer in client_list gives null; init_mode(null) then disables the
+                // mode buttons, whose handlers send to selectingClient.
+                setting_window.init_mode(c);
                 if (c != null)
                 {
                     // Clears the previous client's views before adding this one's, so shared
                     // controls are never parented twice.
                     remove_client_displays();
                     display_clientMenu(c);
-                    setting_window.init_mode(c);
                     custom_cmd_expander.IsEnabled = true;
                     // F920 devices have no ethylene reading, so the C2H4 graph choice is hidden.
                     if(selectingClient.deviceType == DEVICETYPE.F920)
