@@ -31,7 +31,7 @@ public class Custom_SerialPort_Manager
         // order devices land in SerialDeviceList.
         String[] ports = SerialPort.GetPortNames();
         int i = ports.Length;
-        while(0 < i)
+        while(i > 0)
         {
             // Blacklisted ports are never opened, and ports already held by a listed device are
             // skipped so they are not reopened.

@@ -26,7 +26,7 @@ public class Custom_USB_HID_Manager
             {
                 // Walking backwards keeps the indices of unvisited entries valid while RemoveAt
                 // shrinks the list.
-                for (int i = found_list.Count - 1; !(i < 0); i--)
+                for (int i = found_list.Count - 1; i >= 0; i--)
                 {
                     if (found_list[i].device.DevicePath.Equals(device.device.DevicePath))
                     {

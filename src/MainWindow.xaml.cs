@@ -1051,7 +1051,7 @@ namespace Controller_Win
         {
             if (c.Measures == null)
                 c.Measures = new DisplayMeasure();
-            if (!(c.deviceType == DEVICETYPE.F920))
+            if (c.deviceType != DEVICETYPE.F920)
                 DisplayMeasure.set_label_display(c.Measures.c2h4_lb, SENSORTYPE.C2H4, c.currentMeasurement.C2H4);
             else
                 DisplayMeasure.set_label_display(c.Measures.c2h4_lb, SENSORTYPE.NONE, 0);
@@ -1214,7 +1214,7 @@ namespace Controller_Win
 
             Plot_RB_Stackpanel.Children.Add(CO2_RB);
             Plot_RB_Stackpanel.Children.Add(O2_RB);
-            if(!(c.deviceType == DEVICETYPE.F920))
+            if(c.deviceType != DEVICETYPE.F920)
             {
                 Plot_RB_Stackpanel.Children.Add(C2H4_RB);
             }

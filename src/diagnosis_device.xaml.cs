@@ -618,7 +618,7 @@ namespace Controller_Win
                         {
                             if (coverageItem.checkValue.Equals(valueItem.name))
                             {
-                                if (!(valueItem.check() == DiagnosisStatusType.OK))
+                                if (valueItem.check() != DiagnosisStatusType.OK)
                                 {
                                     // A message is printed only once per distinct text, but a
                                     // changed out-of-range value produces new text and is printed
