@@ -182,7 +182,7 @@ namespace Controller_Win
                 StrokeThickness = 2,
                 MarkerSize = 2,
                 CanTrackerInterpolatePoints = false,
-                Title = string.Format("C2H4"),
+                Title = "C2H4",
                 Color = OxyColors.SeaGreen,
                 MarkerType = MarkerType.Circle,
                 MarkerFill = OxyColors.SeaGreen
@@ -193,7 +193,7 @@ namespace Controller_Win
                 StrokeThickness = 2,
                 MarkerSize = 3,
                 CanTrackerInterpolatePoints = false,
-                Title = string.Format("CO2"),
+                Title = "CO2",
                 Color = OxyColors.CornflowerBlue,
                 MarkerType = MarkerType.Circle,
                 MarkerFill = OxyColors.CornflowerBlue
@@ -204,7 +204,7 @@ namespace Controller_Win
                 StrokeThickness = 2,
                 MarkerSize = 3,
                 CanTrackerInterpolatePoints = false,
-                Title = string.Format("O2"),
+                Title = "O2",
                 Color = OxyColors.PaleVioletRed,
                 MarkerType = MarkerType.Circle,
                 MarkerFill = OxyColors.PaleVioletRed

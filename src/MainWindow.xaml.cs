@@ -833,7 +833,7 @@ namespace Controller_Win
         private void onClientContinuousModeDataUpdated(ControllerClient c,SingleMeasurement m)
         {
 
-            ((OxyPlot.Wpf.PlotBase)main_plot.plot_wiew).InvalidatePlot(true);
+            main_plot.plot_wiew.InvalidatePlot(true);
 
 
             c.current_continuous_measure_file.measures.Add(new SingleMeasurement(m));
@@ -1078,7 +1078,7 @@ namespace Controller_Win
                     else
                         main_plot.plot_wiew.Model.TextColor = OxyColors.DarkBlue;
                 }
-                ((OxyPlot.Wpf.PlotBase)main_plot.plot_wiew).InvalidatePlot(true);
+                main_plot.plot_wiew.InvalidatePlot(true);
                 main_plot.plot_wiew.Model.InvalidatePlot(true);
             }
         }
@@ -1096,7 +1096,7 @@ namespace Controller_Win
                     else
                         main_plot.plot_wiew.Model.TextColor = OxyColors.DarkBlue;
                 }
-                ((OxyPlot.Wpf.PlotBase)main_plot.plot_wiew).InvalidatePlot(true);
+                main_plot.plot_wiew.InvalidatePlot(true);
                 main_plot.plot_wiew.Model.InvalidatePlot(true);
             }
          
@@ -1115,7 +1115,7 @@ namespace Controller_Win
                     else
                         main_plot.plot_wiew.Model.TextColor = OxyColors.DarkBlue;
                 }
-                ((OxyPlot.Wpf.PlotBase)main_plot.plot_wiew).InvalidatePlot(true);
+                main_plot.plot_wiew.InvalidatePlot(true);
                 main_plot.plot_wiew.Model.InvalidatePlot(true);
             }
            
@@ -1329,7 +1329,7 @@ namespace Controller_Win
             {
                 // Fraction of the expected size received. For example, 2500 of 10000 bytes gives
                 // 0.25.
-                double val = (double)client.file_tranfer_progress / (double)df.Size;
+                double val = (double)client.file_tranfer_progress / df.Size;
                 controller.SetMessage("Downloading: " + client.file_tranfer_progress + " bytes...");
                 // On a lost packet the device is told the transfer is done, then after 500 ms the
                 // same file is requested again.

@@ -144,13 +144,13 @@ namespace Controller_Win
                             // assumed; other characters give odd offsets.
                             if(line[0] != ' ')
                             {
-                                cursoridx = ((int)line[0] - (int)'0');
-                                cursoridy = ((int)line[1] - (int)'0');
+                                cursoridx = line[0] - '0';
+                                cursoridy = line[1] - '0';
 
                                 drawingContext.DrawRectangle(new SolidColorBrush(Colors.DarkGray), null, new Rect(txtposx + cursoridx * fontwidth, txtposy, cursoridy * fontwidth, fontheight));
                                 txt.SetForegroundBrush(new SolidColorBrush(Colors.LightGray), cursoridx, cursoridy);
                             }
-                            drawingContext.DrawText(txt, new Point((int)txtposx, (int)txtposy));
+                            drawingContext.DrawText(txt, new Point(txtposx, txtposy));
                         }    
                     }
                 }

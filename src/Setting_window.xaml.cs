@@ -259,7 +259,7 @@ namespace Controller_Win
        
             // SelectedItem can be null while the items source changes, so the rebind is skipped
             // then.
-            if ((ValidationProfile)profile_name_menu.SelectedItem != null) {
+            if (profile_name_menu.SelectedItem != null) {
                 rebindDataGrid((ValidationProfile)profile_name_menu.SelectedItem);
                 // current_profile is static and shared by every Setting_window instance.
                 current_profile = (ValidationProfile)profile_name_menu.SelectedItem;
