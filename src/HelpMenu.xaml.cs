@@ -72,9 +72,7 @@ namespace Controller_Win
             // box is left unchanged.
             if (op.ShowDialog() == true)
             {
-                var filePath = op.FileName;
-
-                file_select_TB.Text = filePath;
+                file_select_TB.Text = op.FileName;
             }
 
         }

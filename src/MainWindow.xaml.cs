@@ -1501,7 +1501,7 @@ namespace Controller_Win
 
             if (!System.IO.Directory.Exists(path))
             {
-                System.IO.DirectoryInfo di = System.IO.Directory.CreateDirectory(path);
+                System.IO.Directory.CreateDirectory(path);
             }
             try
             {
@@ -1587,7 +1587,7 @@ namespace Controller_Win
                 string backupPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal) + @"\" + software_branch+ @"\backup";
                 if (!System.IO.Directory.Exists(backupPath))
                 {
-                    System.IO.DirectoryInfo di = System.IO.Directory.CreateDirectory(backupPath);                       
+                    System.IO.Directory.CreateDirectory(backupPath);
                 }
                 // The prefix is two-digit year, month, day, 12-hour hour, minute and second.
                 // File.Copy without overwrite throws if that name already exists.

@@ -84,8 +84,7 @@ namespace Controller_Win
 
             using (StreamReader reader = new StreamReader(path))
             {
-                ValidationProfileList lss = (ValidationProfileList)ser.Deserialize(reader);
-                return lss;
+                return (ValidationProfileList)ser.Deserialize(reader);
             }
         }
 

@@ -313,8 +313,7 @@ namespace Controller_Win
         /// </summary>
         private void sensor_list_menu_span_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            string select_sensor;
-            select_sensor = (string)sensor_list_menu_span.SelectedItem;
+            string select_sensor = (string)sensor_list_menu_span.SelectedItem;
 
             if (select_sensor != null)
             {

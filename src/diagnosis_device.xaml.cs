@@ -417,7 +417,7 @@ namespace Controller_Win
                     try
                     {
                         //parsing the test plan and construct test models
-                        this.TP.init(@TP_file);
+                        this.TP.init(TP_file);
 
                         foreach (TestCase tc in this.TP.TestCases)
                         {
@@ -511,7 +511,7 @@ namespace Controller_Win
                         // A delay of 2500 runs as two 1-second sleeps, each preceded by a
                         // cancellation check, then a 500 ms sleep. So a user stop is noticed
                         // within about a second.
-                        int it = (int.Parse(c.Text) / 1000);
+                        int it = int.Parse(c.Text) / 1000;
                         int ms = int.Parse(c.Text) % 1000;
                         for (; it > 0; it--)
                         {
