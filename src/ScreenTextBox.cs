@@ -166,17 +166,17 @@ namespace Controller_Win
                         int ftsize = int.Parse(attributes[2]);
                         // Size codes 10 and above mean inverted text; only the units digit picks
                         // the font row, and digits above 3 fall outside the table and throw.
-                        int font_id = fontSizeTable[ftsize % 10, 2];
-                        if (font_id < 10)
+                        int font_size = fontSizeTable[ftsize % 10, 2];
+                        if (font_size < 10)
                         {
                             if (attributes[3].Contains('á')) // a blank char in base75FT proportional font causes error in text sizing. we use blank instead (0x7A).
                             {
                                 attributes[3] = attributes[3].Replace('á', ' ');
                             }
                         }
-                        txt = new FormattedText(attributes[3], System.Globalization.CultureInfo.GetCultureInfo("en-us"), System.Windows.FlowDirection.LeftToRight, new Typeface("Lucida Console"), font_id, Brushes.Black);
-                        int fontwidth = (int)getFontWidth(new Typeface("Lucida Console"), font_id);
-                        int fontheight = (int)getFontHeight(new Typeface("Lucida Console"), font_id);
+                        txt = new FormattedText(attributes[3], System.Globalization.CultureInfo.GetCultureInfo("en-us"), System.Windows.FlowDirection.LeftToRight, new Typeface("Lucida Console"), font_size, Brushes.Black);
+                        int fontwidth = (int)getFontWidth(new Typeface("Lucida Console"), font_size);
+                        int fontheight = (int)getFontHeight(new Typeface("Lucida Console"), font_size);
 
                         int txtposx = int.Parse(attributes[0]);
                         // Whole device cells become host character cells, with the remainder added
@@ -186,7 +186,7 @@ namespace Controller_Win
                         txtposy = fontheight * (txtposy / fontSizeTable[ftsize % 10, 1]) + (txtposy % fontSizeTable[ftsize % 10, 1]) + 10;
 
                         // workaround - it fits nicely that way, not sure why (?) 
-                        if (font_id < 10)
+                        if (font_size < 10)
                         {
                             txtposx = (int)(txtposx * 1.11);
                         }

@@ -30,7 +30,7 @@ namespace Controller_Win
 
 
         private ValidationProfile new_profile;
-        private ValidationProfileList xmldoc;
+        private ValidationProfileList profile_list;
         private String profile_path = "";
         private String profile_file = "profiles.xml";
         private List<String> sensor_list = new List<string>();
@@ -55,26 +55,26 @@ namespace Controller_Win
             // exists.
             if (!File.Exists(profile_file))
             {
-                xmldoc = new ValidationProfileList();
+                profile_list = new ValidationProfileList();
                 ValidationProfile tmpprofile = new ValidationProfile();
                 tmpprofile.createDefaultProfile("default");
-                xmldoc.Profiles.Add(tmpprofile);
-                save_all_profiles(xmldoc, profile_file);
+                profile_list.Profiles.Add(tmpprofile);
+                save_all_profiles(profile_list, profile_file);
             }
             else
             {
                 // Any read or deserialize exception passes out of the constructor uncaught.
-                xmldoc = read_profile(profile_file);
+                profile_list = read_profile(profile_file);
             }
 
 
 
-            profile_name_menu.ItemsSource = xmldoc.Profiles;
+            profile_name_menu.ItemsSource = profile_list.Profiles;
             profile_name_menu.DisplayMemberPath = "ProfileName";
             profile_name_menu.SelectedIndex = 0;
             save_profile_button.Content = "";
             // Relies on the list never being empty; delete refuses to remove the last profile.
-            rebindDataGrid(xmldoc.Profiles[0]);
+            rebindDataGrid(profile_list.Profiles[0]);
             hide_grid();
         }
 
@@ -199,7 +199,7 @@ namespace Controller_Win
                 {
                     // Names are compared exactly and case-sensitively. After an add, a fresh
                     // profile waits in the grid, so the added one is not added again.
-                    foreach (ValidationProfile p in xmldoc.Profiles)
+                    foreach (ValidationProfile p in profile_list.Profiles)
                     {
                         if (p.ProfileName.Equals(profile_name_TB.Text))
                         {
@@ -212,8 +212,8 @@ namespace Controller_Win
                
                     error_lb.Content = "profile added!";
                     new_profile.ProfileName = String.Copy(profile_name_TB.Text);
-                    xmldoc.Profiles.Add(new_profile);
-                    save_all_profiles(xmldoc, profile_file);
+                    profile_list.Profiles.Add(new_profile);
+                    save_all_profiles(profile_list, profile_file);
                     new_profile = new ValidationProfile();
                     new_profile.createDefaultProfile("profile_");
                     rebindDataGrid(new_profile);
@@ -229,7 +229,7 @@ namespace Controller_Win
                 if (profile_name_TB.Text.Length > 0)
                 {
                     // As on ADD, a name another profile holds is refused.
-                    foreach (ValidationProfile p in xmldoc.Profiles)
+                    foreach (ValidationProfile p in profile_list.Profiles)
                     {
                         if (p != (ValidationProfile)profile_name_menu.SelectedItem && p.ProfileName.Equals(profile_name_TB.Text))
                         {
@@ -241,7 +241,7 @@ namespace Controller_Win
                     // through the grid binding.
                     error_lb.Content = "profile saved!";
                     ((ValidationProfile)profile_name_menu.SelectedItem).ProfileName = String.Copy(profile_name_TB.Text);
-                    save_all_profiles(xmldoc, profile_file);
+                    save_all_profiles(profile_list, profile_file);
 
 
                 }
@@ -297,17 +297,17 @@ namespace Controller_Win
 
             // At least one profile must remain, so that Profiles[0] and SelectedIndex 0 stay
             // valid.
-            if (xmldoc.Profiles.Count > 1)
+            if (profile_list.Profiles.Count > 1)
             {
-                xmldoc.Profiles.Remove((ValidationProfile)this.profile_name_menu.SelectedItem);
+                profile_list.Profiles.Remove((ValidationProfile)this.profile_name_menu.SelectedItem);
 
                 error_lb.Content = "profile deleted!";
 
-                profile_name_menu.ItemsSource = xmldoc.Profiles;
+                profile_name_menu.ItemsSource = profile_list.Profiles;
                 profile_name_menu.DisplayMemberPath = "ProfileName";
                 // After removal the selection goes back to the first profile.
                 profile_name_menu.SelectedIndex = 0;
-                save_all_profiles(xmldoc, profile_file);
+                save_all_profiles(profile_list, profile_file);
 
             }
             else
