@@ -691,9 +691,8 @@ namespace Controller_Win
         public void end_file_transfer()
         {
             file_tranfer_counter = 1;
-            // OUT_MESSAGE_MAX is 100, the same as the initial main_thread_delay, so normal polling
-            // speed returns.
-            main_thread_delay = OUT_MESSAGE_MAX;
+            // Back to the initial main_thread_delay, so normal polling speed returns.
+            main_thread_delay = 100;
         }
 
         /// <summary>
