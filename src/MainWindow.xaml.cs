@@ -119,9 +119,7 @@ namespace Controller_Win
             // exists is harmless.
             bw.RunWorkerAsync();
 
-            /// <summary>
-            /// Init CO2 graph
-            /// </summary>
+            // Init CO2 graph
             main_plot = new Plotting("Carbon Dioxide Monitor Graph","CO2", SENSORTYPE.CO2,null); //null plotview, adding series into this later
             
             initCustomComponents();
