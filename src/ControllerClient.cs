@@ -30,6 +30,7 @@ namespace Controller_Win
 
         public const int CONNECTION_ALIVE_MAX = 5;
         public const int OUT_MESSAGE_MAX = 100;
+        public const int MAIN_THREAD_DELAY = 100;
         private string _ClientID = null;
         private int _ConnectionAlive = 0;
         private CONNECTIONTYPE _ConnectionType;
@@ -80,7 +81,7 @@ namespace Controller_Win
         public F9xHidDevice HidDev;
 
         public F9xSerialPortDevice COMDev;
-        private int main_thread_delay = 100; //block time for inqueueu checking
+        private int main_thread_delay = MAIN_THREAD_DELAY; //block time for inqueueu checking
 
         public DisplayMeasure Measures;
 
@@ -691,8 +692,8 @@ namespace Controller_Win
         public void end_file_transfer()
         {
             file_tranfer_counter = 1;
-            // Back to the initial main_thread_delay, so normal polling speed returns.
-            main_thread_delay = 100;
+            // Normal polling speed returns.
+            main_thread_delay = MAIN_THREAD_DELAY;
         }
 
         /// <summary>
